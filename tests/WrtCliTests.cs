@@ -45,17 +45,19 @@ namespace WRTCli.Tests {
         // Runs wrtcli against a WRT server stand-in on a free port; returns what wrtcli logged and the lines the stand-in printed after its endpoint.
         private static (string Log, string[] Received) RunAgainstServer(params string[] args) {
             using (Process server = Start("WrtServer", AppContext.BaseDirectory, "-p", "0")) {
+                string log;
+
                 try {
                     string port = server.StandardOutput.ReadLine().Split(':')[1];
-                    string log = RunWrtCli(Array.ConvertAll(args, arg => arg.Replace("PORT", port))).Log;
 
-                    server.Kill(true);
-                    server.WaitForExit();
-
-                    return (log, server.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries));
+                    log = RunWrtCli(Array.ConvertAll(args, arg => arg.Replace("PORT", port))).Log;
                 } finally {
                     server.Kill(true);
                 }
+
+                server.WaitForExit();
+
+                return (log, server.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries));
             }
         }
 
