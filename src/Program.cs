@@ -45,29 +45,33 @@ namespace WRTCli {
 
             client.Connect();
 
-            LogToFile(logFile, "Clearing old captures. Command: " + WRTCLI_NET_CMD_CLEAR);
-            client.Send(WRTCLI_NET_CMD_CLEAR + "\n");
+            try {
+                LogToFile(logFile, "Clearing old captures. Command: " + WRTCLI_NET_CMD_CLEAR);
+                client.Send(WRTCLI_NET_CMD_CLEAR + "\n");
 
-            if (configuration.Length > 0) {
-                command += " -config " + configuration;
+                if (configuration.Length > 0) {
+                    command += " -config " + configuration;
+                }
+
+                LogToFile(logFile, "Starting capture. Command: " + command);
+                client.Send(command + "\n");
+            } finally {
+                client.Disconnect();
             }
-
-            LogToFile(logFile, "Starting capture. Command: " + command);
-            client.Send(command + "\n");
-
-            client.Disconnect();
         }
 
         private static void SendStop(StreamWriter logFile, Client client) {
             client.Connect();
 
-            LogToFile(logFile, "Stopping capture. Command: " + WRTCLI_NET_CMD_STOP);
-            client.Send(WRTCLI_NET_CMD_STOP + "\n");
+            try {
+                LogToFile(logFile, "Stopping capture. Command: " + WRTCLI_NET_CMD_STOP);
+                client.Send(WRTCLI_NET_CMD_STOP + "\n");
 
-            LogToFile(logFile, "Capturing dump. Command: " + WRTCLI_NET_CMD_CAPTURE);
-            client.Send(WRTCLI_NET_CMD_CAPTURE + "\n");
-             
-            client.Disconnect();
+                LogToFile(logFile, "Capturing dump. Command: " + WRTCLI_NET_CMD_CAPTURE);
+                client.Send(WRTCLI_NET_CMD_CAPTURE + "\n");
+            } finally {
+                client.Disconnect();
+            }
         }
 
         static void Main(string[] args) {
@@ -129,7 +133,13 @@ namespace WRTCli {
                     }
 
                     case WrtCliArgMode.Port: {
-                        port = ushort.Parse(argument);
+                        if (!ushort.TryParse(argument, out port)) {
+                            Console.WriteLine(WRTCLI_USAGE);
+                            LogToFile(logFile, "Invalid port: " + arg);
+
+                            return;
+                        }
+
                         mode = WrtCliArgMode.Undefined;
 
                         break;

@@ -76,6 +76,7 @@ namespace WRTCli.Tests {
         [InlineData("Unsupported long flag: --zzz", "--zzz")]
         [InlineData("Missing flag parameter", "-a", "127.0.0.1", "-p")]
         [InlineData("Missing command!", "-a", "127.0.0.1")]
+        [InlineData("Invalid port: 70000", "-p", "70000", "-c", "start")]
         public void BadArgumentsPrintUsageAndLogWhyWithoutConnecting(string reason, params string[] args) {
             var (output, log) = RunWrtCli(args);
 
